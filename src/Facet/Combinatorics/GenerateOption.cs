@@ -1,0 +1,11 @@
+namespace Facet.Combinatorics
+{
+    /// <summary>
+    /// Selects whether generated combinations may reuse the same element.
+    /// </summary>
+    public enum GenerateOption
+    {
+        WithoutRepetition,
+        WithRepetition
+    }
+}
