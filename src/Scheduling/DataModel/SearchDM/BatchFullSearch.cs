@@ -1,6 +1,4 @@
 using Velneto.RISr2.Configuration;
-using Velneto.RISr2.ExceptionManager;
-using Velneto.RISr2.Lib.DAC;
 using SchedulingDataModel.DataModel;
 using SchedulingDataModel.DataModel.SearchDM;
 using System;

@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using Velneto.RISr2.Lib;
-using Velneto.RISr2.Lib.Exceptions;
 using Velneto.RISr2.Lib.LogWriter;
 using Velneto.RISr2.Lib.Domain;
 using Velneto.RISr2.Configuration;
@@ -13,7 +12,6 @@ using log4net;
 using Scheduling.DataModel.Adapters;
 using SchedulingDataModel.DataModel.SearchDM;
 using SchedulingDataModel.DataModel;
-using SchedulingDataModel.DataModel.DataSets;
 using Facet.Combinatorics;
 using System.Diagnostics;
 
