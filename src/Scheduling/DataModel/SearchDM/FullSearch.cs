@@ -1532,8 +1532,9 @@ namespace Scheduling.DataModel.SearchDM
                 ModifySearchParameteresByAdvancedSettings(advancedSettings, daysToExclude, ref SearchStartDate, ref SearchEndDate);
 
                 // repeat search for next slot
-                result = searchDM.SearchSingle(AllowedIndicators, SearchStartDate, SearchEndDate, ref Duration, AllowedOverbookings, out maxResources,
-                                                CurrModality == lastModality, lastEndTime, preparation_timeout, ref prevPreparationTime);
+                result = searchDM.SearchSingle(AllowedIndicators, SearchStartDate, SearchEndDate, ref Duration,
+                        AllowedOverbookings, resourceSearchMap, filteredRequirements, out maxResources, scheduleOnWorkDaysOnly,
+                        CurrModality == lastModality, lastEndTime, preparation_timeout, ref prevPreparationTime);
             } 
             
             #endregion
