@@ -575,8 +575,8 @@ namespace Scheduling.DataModel.SearchDM
                         searchStart = timeInterval.Item1;
                         searchEnd = timeInterval.Item2;
 
-                        // The second bound stops a day window from running past the requested end
-                        // on the last day.
+                        // The second bound stops the probes once the search start reaches the
+                        // requested end.
                         while ((searchStart.CompareTo(searchEnd) < 0) && (searchStart < SearchEndDate))
                         {
                             if (searchConsecutive)
@@ -738,9 +738,9 @@ namespace Scheduling.DataModel.SearchDM
 
         /// <summary>
         /// Splits the range into day windows. The first window starts at the search start, later
-        /// ones at midnight, and each ends at 23:59:59 of its day. Example: Mon 10:00 to Wed 08:00
-        /// gives Mon 10:00–23:59:59, Tue 00:00–23:59:59 and Wed 00:00–23:59:59. The callers stop
-        /// the last window at the requested end. A start at or after the end gives an empty list.
+        /// ones at midnight, and each ends at 23:59:59 of its day, the last at the requested end.
+        /// Example: Mon 10:00 to Wed 08:00 gives Mon 10:00–23:59:59, Tue 00:00–23:59:59 and Wed
+        /// 00:00–08:00. A start at or after the end gives an empty list.
         /// </summary>
         private List<Tuple< DateTime, DateTime >> CreateDayIntervals(DateTime SearchStartDate, DateTime SearchEndDate)
         {
@@ -750,7 +750,7 @@ namespace Scheduling.DataModel.SearchDM
             DateTime tmpEnd = (tmpStart.Date).Add(new TimeSpan(23, 59, 59));
             while (tmpStart < SearchEndDate)
             {
-                dayIntervals.Add(Tuple.Create(tmpStart, tmpEnd));
+                dayIntervals.Add(Tuple.Create(tmpStart, tmpEnd < SearchEndDate ? tmpEnd : SearchEndDate));
                 tmpStart = (tmpStart.Date).AddDays(1);
                 tmpEnd = (tmpStart.Date).Add(new TimeSpan(23, 59, 59));
             }
