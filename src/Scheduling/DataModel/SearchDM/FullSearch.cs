@@ -2298,7 +2298,7 @@ namespace Scheduling.DataModel.SearchDM
 
                                     // Enough results at the best priority: nothing better can
                                     // follow, so the search ends.
-                                    if (localResultLists.ContainsKey(bestPriority) && localResultLists[bestPriority].Count >= search_max_results)
+                                    if (localResultLists.ContainsKey(bestPriority) && localResultLists[bestPriority].Count >= search_max_results && search_max_results != -1)
                                     {
                                         breakSearch = true;
                                         searchStart = SearchEndDate;
@@ -2387,7 +2387,7 @@ namespace Scheduling.DataModel.SearchDM
 
             // Trims to the limit, since early stops are checked only after a whole combination or
             // day.
-            if (listOfResultLists.Count > search_max_results)
+            if (listOfResultLists.Count > search_max_results && search_max_results != -1)
             {
                 listOfResultLists.RemoveRange(search_max_results, listOfResultLists.Count - search_max_results);
             }
@@ -2528,7 +2528,7 @@ namespace Scheduling.DataModel.SearchDM
 
                             localResultLists[resultPriority].Add(bestResult);
                             resultCounter++;
-                            if (localResultLists.ContainsKey(bestPriority) && localResultLists[bestPriority].Count >= search_max_results)
+                            if (localResultLists.ContainsKey(bestPriority) && localResultLists[bestPriority].Count >= search_max_results && search_max_results != -1)
                             {
                                 breakSearch = true;
                                 searchStart = SearchEndDate;
@@ -2597,7 +2597,7 @@ namespace Scheduling.DataModel.SearchDM
             } 
             if (log4netLogger.IsDebugEnabled) log4netLogger.Debug("FullSearch SearchByResourcePriority finished");
 
-            if (listOfResultLists.Count > search_max_results)
+            if (listOfResultLists.Count > search_max_results && search_max_results != -1)
             {
                 listOfResultLists.RemoveRange(search_max_results, listOfResultLists.Count - search_max_results);
             }
