@@ -1259,6 +1259,15 @@ namespace Scheduling.DataModel.SearchDM
                 SearchStartDate = SearchStartDate.AddMinutes(calendar_increment_bar_interval * (minInterval + 1));
             }
 
+            // SearchMulti's earliest-time search over every compatible modality, with no patient,
+            // staff requirements, series or weekday settings.
+            mCalendarSearchInterval = calendar_search_interval;
+            List<decimal> noPersons = new List<decimal>();
+            tmpRes = SearchEarliestTime(SearchStartDate, SearchEndDate, new List<List<decimal>> { ModalityStudyMap.Keys.ToList() }, false, AllowedIndicators, Schema,
+                SchedulingGroupKey, AllowedOverbookings, new SearchDataSets(modalityScheduleGroupSet, scheduleTemplateSet, spsDetailSet, spsCodesSet,
+                modalityDurationSet, modalitySet, holidaySet, null, null, null, null, null, null, null, null), null, new List<ResourceRequirement>(), noPersons,
+                new List<ScheduleAptItem>(), null, getModalitySignature(SearchStartDate, SearchEndDate, ModalityStudyMap.Keys.ToList()),
+                getResourceSignature(SearchStartDate, SearchEndDate, noPersons), new PostFilterCacheHelper());
             return tmpRes;
 
 
