@@ -637,13 +637,13 @@ namespace Scheduling.DataModel.SearchDM
                             }
                             searchStart = searchStart.AddMinutes(calendar_search_interval);
                         }
+                        if (breakSearch)
+                            break;
                     }
 
-                    // searchStart holds the value left by the last combination. Once it is past
-                    // the requested end, no later group or day is searched.
-                    if (searchStart > SearchEndDate)
+                    // Once SearchMaxResults is reached, no later group or day is searched.
+                    if (breakSearch)
                     {
-                        breakSearch = true;
                         break;
                     }
                 }
@@ -2371,11 +2371,6 @@ namespace Scheduling.DataModel.SearchDM
                             break;
                         }
                     } // loop on combination
-                    if (searchStart > SearchEndDate)
-                    {
-                        breakSearch = true;
-                        break;
-                    }
                     if (breakSearch)
                     {
                         if (log4netLogger.IsDebugEnabled) log4netLogger.Debug("FullSearch SearchByModalityAndResourcePriority breakSearch");
