@@ -968,6 +968,9 @@ namespace Scheduling.DataModel.SearchDM
                 IEnumerable<decimal> modalitySubset, //modality to target
                 PostFilterCacheHelper cacheHelper)
         {
+            // A direct call has not been through SearchMulti, which sets the template flags.
+            foreach (decimal CurrModality in ModalityStudyMap.Keys)
+                mIsMultiTemplate[CurrModality] = IsMultiTemplate(SchedulingGroupKey, CurrModality, dataSets.ModalityScheduleGroupSet);
             // Null signatures make the private overload load them for this window.
             return SearchSingle(AllowedIndicators, SearchStartDate, SearchEndDate, Schema, SchedulingGroupKey, AllowedOverbookings, dataSets, advancedSettings,
                     requiredResources, personKeyList, conflictingAppointments, studySeriesRows, modalitySubset, null, null, cacheHelper);
