@@ -65,7 +65,6 @@ namespace Example
 
         public static void AddStaff(Clinic clinic, decimal key, decimal facility, int opens, int closes, int priority)
         {
-            clinic.Names[key] = "staff " + key;
             clinic.Facilities[key] = facility;
             clinic.OpenHours[key] = new[] { TimeSpan.FromHours(opens), TimeSpan.FromHours(closes) };
             clinic.StaffPriorities[key] = priority;

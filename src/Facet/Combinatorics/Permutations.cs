@@ -61,16 +61,9 @@ namespace Facet.Combinatorics
             int j = order.Length - 1;
             while (order[j] <= order[i])
                 j--;
-            Swap(order, i, j);
+            (order[i], order[j]) = (order[j], order[i]);
             Array.Reverse(order, i + 1, order.Length - i - 1);
             return true;
-        }
-
-        private static void Swap(int[] order, int i, int j)
-        {
-            int tmp = order[i];
-            order[i] = order[j];
-            order[j] = tmp;
         }
     }
 }
