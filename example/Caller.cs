@@ -36,6 +36,8 @@ namespace Example
         public Dictionary<decimal, Dictionary<decimal, Offer>> Offers = new Dictionary<decimal, Dictionary<decimal, Offer>>();
         /// <summary>Study code to minutes.</summary>
         public Dictionary<decimal, int> Durations = new Dictionary<decimal, int>();
+        /// <summary>Study code to preparation minutes; a code not listed has none.</summary>
+        public Dictionary<decimal, int> PreparationTimes = new Dictionary<decimal, int>();
         /// <summary>Modality or staff key to its daily opening and closing time.</summary>
         public Dictionary<decimal, TimeSpan[]> OpenHours = new Dictionary<decimal, TimeSpan[]>();
         public Dictionary<decimal, List<Schedule_Item>> Bookings = new Dictionary<decimal, List<Schedule_Item>>();
@@ -300,12 +302,9 @@ namespace Example
             return mClinic.Facilities[modalityKey];
         }
 
-        /// <summary>
-        /// The clinic's studies need no preparation time.
-        /// </summary>
         protected override int getSPSPreparationTime(decimal spsCodeKey, DataSet spsCode)
         {
-            return 0;
+            return mClinic.PreparationTimes.GetValueOrDefault(spsCodeKey);
         }
 
         protected override Dictionary<decimal, decimal?> GetModalitiesResourceLocations(decimal[] modalities, DataSet modalitySet)

@@ -74,6 +74,43 @@ namespace Scheduling.Tests
         }
 
         [Fact]
+        public void StaffPrunedAtOneModalityStayAvailableAtTheNextInThePrioritySearches()
+        {
+            Clinic clinic = new Clinic();
+            AddModality(clinic, 1, "CT 1", 1, 8, 16, new Dictionary<decimal, Offer> {
+                { Head, new Offer { Template = 100, Priority = 2 } }, { Chest, new Offer { Template = 101, Priority = 1 } } });
+            AddModality(clinic, 3, "CT 3", 2, 10, 18, new Dictionary<decimal, Offer> { { Head, new Offer { Template = 103, Priority = 1 } } });
+            clinic.Durations[Head] = 30;
+            clinic.Durations[Chest] = 20;
+            AddStaff(clinic, 501, 1, 8, 16, 1);
+            AddStaff(clinic, 502, 1, 8, 16, 1);
+
+            foreach (bool resourcePriority in new[] { false, true })
+            {
+                List<ScheduleAptItem> proposal = Search(clinic, mBoth, Program.Settings(), true, resourcePriority, false,
+                    staff: new List<ResourceRequirement> { StaffFor(1, Head, 501, 502) }, end: At(0, 18))[0];
+
+                Assert.Equal(new[] { At(0, 8), At(0, 8, 30) }, proposal.Select(a => a.StartTime));
+                Assert.Equal(new decimal[] { 1, 1 }, proposal.Select(a => a.Modality));
+            }
+        }
+
+        [Fact]
+        public void EachStudyOfOneCodeKeepsItsOwnStaffInThePrioritySearches()
+        {
+            DataSet series = Clinic.Studies(new[] { Head, Head }, 1440, 4 * 1440);
+
+            foreach (bool[] flags in new[] { new[] { true, false }, new[] { false, true }, new[] { true, true } })
+            {
+                List<ResourceRequirement> staff = new List<ResourceRequirement> { StaffFor(1, Head, 501), StaffFor(2, Head, 501) };
+                List<ScheduleAptItem> proposal = Search(mClinic, series, Program.Settings(), flags[0], flags[1], false, staff: staff, start: At(4, 8), end: At(4, 18))[0];
+
+                Assert.Equal(new[] { At(4, 8), At(7, 8) }, proposal.Select(a => a.StartTime));
+                Assert.All(proposal, a => Assert.Equal(501, a.SelectedResourceAllocation[a.SPS_ID]));
+            }
+        }
+
+        [Fact]
         public void ASeriesKeepsItsGapAndSkipsTheWeekend()
         {
             DataSet series = Clinic.Studies(new[] { Head, Head }, 1440, 4 * 1440);
@@ -83,6 +120,24 @@ namespace Scheduling.Tests
             Assert.Equal(At(4, 8), proposal[0].StartTime);
             Assert.Equal(At(7, 8), proposal[1].StartTime);
             Assert.Equal(new decimal[] { 1, 2 }, proposal.Select(a => a.Sequence_ID));
+        }
+
+        [Fact]
+        public void ASeriesPastTheRequestedEndHonoursTheBookingsThere()
+        {
+            DataSet series = Clinic.Studies(new[] { Head, Head }, 1440, 4 * 1440);
+            Clinic staffBooked = Week();
+            staffBooked.Bookings[501].Add(new Schedule_Item(At(7, 8), 180, 0));
+            mClinic.Bookings[1].Add(new Schedule_Item(At(7, 8), 240, 1));
+            mClinic.Bookings[3] = new List<Schedule_Item> { new Schedule_Item(At(7, 8), 240, 3) };
+            List<ResourceRequirement> staff = new List<ResourceRequirement> { StaffFor(1, Head, 501), StaffFor(2, Head, 501) };
+
+            List<ScheduleAptItem> modalityBooked = Search(mClinic, series, Program.Settings(), false, true, false, start: At(4, 8), end: At(4, 18))[0];
+            List<ScheduleAptItem> staffMoved = Search(staffBooked, series, Program.Settings(), false, false, false, staff: staff, start: At(4, 8), end: At(4, 18))[0];
+
+            Assert.Equal(At(7, 12), modalityBooked[1].StartTime);
+            Assert.Equal(1, modalityBooked[1].Modality);
+            Assert.Equal(At(7, 11), staffMoved[1].StartTime);
         }
 
         [Fact]
@@ -185,6 +240,28 @@ namespace Scheduling.Tests
         }
 
         [Fact]
+        public void AStudyRightAfterAnotherOnItsModalityLosesTheShorterPreparationTime()
+        {
+            Clinic clinic = new Clinic();
+            AddModality(clinic, 1, "CT 1", 1, 8, 16, new Dictionary<decimal, Offer> { { Chest, new Offer { Template = 101, Priority = 1 } } });
+            AddModality(clinic, 2, "CT 2", 1, 8, 16, new Dictionary<decimal, Offer> {
+                { Head, new Offer { Template = 100, Priority = 1 } }, { Chest, new Offer { Template = 102, Priority = 1 } } });
+            clinic.Durations[Head] = 30;
+            clinic.Durations[Chest] = 20;
+            clinic.PreparationTimes[Head] = 5;
+            clinic.PreparationTimes[Chest] = 10;
+            clinic.Bookings[1] = new List<Schedule_Item> { new Schedule_Item(At(0, 8), 60, 1) };
+
+            foreach (bool resourcePriority in new[] { false, true })
+            {
+                List<ScheduleAptItem> proposal = Search(clinic, mBoth, Program.Settings(), false, resourcePriority, false, end: At(0, 12))[0];
+
+                Assert.Equal(new[] { At(0, 8), At(0, 8, 30) }, proposal.Select(a => a.StartTime));
+                Assert.Equal(At(0, 8, 45), proposal[1].EndTime);
+            }
+        }
+
+        [Fact]
         public void CheckInSignatureClearsTheWholeBookedRun()
         {
             int bookings;
@@ -195,6 +272,8 @@ namespace Scheduling.Tests
             Assert.Equal(2, bookings);
             Assert.Equal(0, SearchHelper.CheckInSignature(new byte[] { 0, 0, 2, 2, 2, 0, 0, 0 }, At(0, 0), At(0, 0), 4, 3, out bookings));
             Assert.Throws<ArgumentException>(() => SearchHelper.CheckInSignature(new byte[8], At(0, 0), At(0, 0, 5), 4, 1, out bookings));
+            Assert.Equal(0, SearchHelper.CheckInSignature(new byte[8], At(0, 0), At(0, 0, 4), 4, 1, out bookings));
+            Assert.Equal(8, SearchHelper.CheckInSignature(new byte[] { 0, 0, 2, 2, 2, 2, 2, 2 }, At(0, 0), At(0, 0), 4, 2, out bookings));
         }
 
         [Fact]
@@ -212,6 +291,16 @@ namespace Scheduling.Tests
             Assert.Equal(At(0, 8), SearchHelper.SearchInIndicators(bands, new List<int> { 1, 2 }, At(0, 8), At(0, 12), ref duration, true, false, DateTime.MinValue, 0, 5, ref preparation));
             Assert.Equal(At(0, 8), SearchHelper.SearchInIndicators(bands, new List<int> { 1 }, At(0, 8), At(0, 12), ref duration, false, false, DateTime.MinValue, 0, 5, ref preparation));
             Assert.Equal(DateTime.MinValue, SearchHelper.SearchInIndicators(bands, new List<int> { 1 }, At(0, 11), At(0, 12), ref duration, true, false, DateTime.MinValue, 0, 5, ref preparation));
+
+            List<ScheduleAvailibiltyIndicator> day = new[] { new[] { 0, 480, 0 }, new[] { 480, 720, 1 }, new[] { 720, 750, 2 }, new[] { 750, 810, 3 }, new[] { 810, 960, 1 }, new[] { 960, 1440, 0 } }
+                .Select(b => new ScheduleAvailibiltyIndicator { StartTime = At(0, 0, b[0]), EndTime = At(0, 0, b[1]), Availibility_Indicator = b[2] }).ToList();
+            Func<int, int[], DateTime, DateTime> first = (minutes, allowed, from) =>
+                SearchHelper.SearchInIndicators(day, allowed.ToList(), from, At(0, 18), ref minutes, true, false, DateTime.MinValue, 0, 5, ref preparation);
+
+            Assert.Equal(At(0, 15, 30), first(30, new[] { 1 }, At(0, 15, 30)));
+            Assert.Equal(DateTime.MinValue, first(31, new[] { 1 }, At(0, 15, 30)));
+            Assert.Equal(At(0, 13, 30), first(60, new[] { 1, 2 }, At(0, 11, 45)));
+            Assert.Equal(At(0, 11, 15), first(60, new[] { 1, 2 }, At(0, 11, 15)));
         }
     }
 }

@@ -210,16 +210,17 @@ namespace SchedulingDataModel.DataModel
             // SignatureStartDate itself. The int cast below drops any seconds.
             double startTime4BitIndex = ConvertTimeTo4BitIndex(SearchStateDate, SignatureStartDate);
             double endTime4BitIndex = ConvertTimeTo4BitIndex(SearchStateDate.AddMinutes(Duration), SignatureStartDate);
-            // Both ends must fall inside the array or ArgumentException is thrown. This includes a
-            // slot whose end index equals Signature.Length.
+            // Both ends must fall inside the array or ArgumentException is thrown. The end index is
+            // exclusive, so a slot may end exactly at Signature.Length.
             if ((startTime4BitIndex >= 0) && (startTime4BitIndex < Signature.Length) &&
-                (endTime4BitIndex >= 0) && (endTime4BitIndex < Signature.Length))
+                (endTime4BitIndex >= 0) && (endTime4BitIndex <= Signature.Length))
             {
                 int i = (int)startTime4BitIndex;
                 int amountOfMinutesBeforeValidation = 0;
                 // Past the slot end, the walk continues only while a blocked run that began inside
-                // the slot is still going, so the result clears the whole run.
-                while (i < endTime4BitIndex || ((amountOfMinutes > 0) && (Signature[i] >= AllowedOverbookings)))
+                // the slot is still going, so the result clears the whole run. It stops at the end
+                // of the array.
+                while (i < endTime4BitIndex || ((amountOfMinutes > 0) && (i < Signature.Length) && (Signature[i] >= AllowedOverbookings)))
                 {
                     // Only minutes inside the slot count toward NumOfBookings.
                     if ((i < endTime4BitIndex) && (Signature[i] >= NumOfBookings))
@@ -318,10 +319,10 @@ namespace SchedulingDataModel.DataModel
                             UpdateDurationAndPreparationTime(ref Duration, ref prevPreparationTime, origDuration, currentPreparationTime, origPreparationTime, minimumStudyDuration, updateDuration);
                             startTime = bandIter.StartTime;
                         }
-                        // The minus one lets a study end exactly on the band end. 60 minutes from
-                        // 09:00 in a band ending 10:00 gives -1 and fits, while 61 minutes gives 0
-                        // and spills over.
-                        diff = new TimeSpan(bandIter.StartTime.AddMinutes(Duration - 1).Ticks - bandIter.EndTime.Ticks);
+                        // Minutes the study, from the run's start, spills past this band's end. 60
+                        // minutes from 09:00 in a band ending 10:00 gives 0 and fits, while 61
+                        // minutes gives 1 and spills over.
+                        diff = new TimeSpan(startTime.AddMinutes(Duration).Ticks - bandIter.EndTime.Ticks);
                     }
                     else
                     {
@@ -333,28 +334,15 @@ namespace SchedulingDataModel.DataModel
                             updateDuration = isSameModality && (StartDate == prevEndTime);
                             UpdateDurationAndPreparationTime(ref Duration, ref prevPreparationTime, origDuration, currentPreparationTime, origPreparationTime, minimumStudyDuration, updateDuration);
                         }
-                        diff = new TimeSpan(StartDate.AddMinutes(Duration - 1).Ticks - bandIter.EndTime.Ticks);
+                        diff = new TimeSpan(startTime.AddMinutes(Duration).Ticks - bandIter.EndTime.Ticks);
                     }
                     // With FullStudyInValidColor off, only the start has to fall in an allowed
                     // band, and the run's start is returned at once.
                     if (!FullStudyInValidColor)
                         diff = TimeSpan.FromMinutes(-1);
-                    if (diff.TotalMinutes >= 0)
-                    {
-                        if (DurationPool == -1)
-                        {
-                            DurationPool = diff.TotalMinutes;
-                        }
-                        else
-                        {
-                            if (diff.TotalMinutes < DurationPool)
-                                DurationPool = 0;
-                            else
-                                DurationPool -= diff.TotalMinutes;
-                        }
-                    }
-                    else
-                        DurationPool = 0;
+                    // DurationPool holds the minutes that still spill past this band, 0 when the
+                    // study ends in it. A spill is carried into the next band while it is allowed.
+                    DurationPool = Math.Max(diff.TotalMinutes, 0);
                     // The returned time is the start of the run, not the band where it completed.
                     if (DurationPool == 0)
                         return startTime;

@@ -297,18 +297,23 @@ namespace Scheduling.DataModel.SearchDM
                 mIsMultiTemplate[CurrModality] = IsMultiTemplate(SchedulingGroupKey, CurrModality, dataSets.ModalityScheduleGroupSet);
             }
 
+            DataRow[] studySeriesRows = null;
+            bool containsASeries = containsSeries(dataSets.SPSDetailSet);
+            if (containsASeries) studySeriesRows = getStudySeriesRows(dataSets.SPSDetailSet);
+
+            // A series can need appointments after the requested end, so the signatures reach
+            // its end as the template caches do.
+            DateTime signatureEndDate = GetSeriesEndTime(studySeriesRows, SearchEndDate);
+            if (signatureEndDate < SearchEndDate)
+                signatureEndDate = SearchEndDate;
             Dictionary<DateTime, Dictionary<decimal, String>> modalitySignature =
-                getModalitySignature(SearchStartDate, SearchEndDate, ModalityStudyMap.Keys.ToList());
+                getModalitySignature(SearchStartDate, signatureEndDate, ModalityStudyMap.Keys.ToList());
 
             // Distinct person keys over all requirements. The resource signature is loaded for
             // exactly these persons.
             List<decimal> personKeyList = getPersonKeysFromResources(requiredResources);
             Dictionary<DateTime, Dictionary<decimal, String>> resourceSignature =
-                getResourceSignature(SearchStartDate, SearchEndDate, personKeyList);
-
-            DataRow[] studySeriesRows = null;
-            bool containsASeries = containsSeries(dataSets.SPSDetailSet);
-            if (containsASeries) studySeriesRows = getStudySeriesRows(dataSets.SPSDetailSet);
+                getResourceSignature(SearchStartDate, signatureEndDate, personKeyList);
 
             // Get all the scheduled studies at the patient and resource levels
             List<ScheduleAptItem> conflictingAppointments = buildConflictingAppointments(patientKey);
@@ -535,10 +540,10 @@ namespace Scheduling.DataModel.SearchDM
                             UpdateModalityDMMap(SchedulingGroupKey, sps_codes[spsIndex].SPS_CODE_KEY, modalityKey, Schema, SearchStartDate, searchEndTime, dataSets);
                             UpdateResourceDMMap(modalityKey, sps_codes[spsIndex], Schema, cacheHelper, SearchStartDate, searchEndTime, dataSets,
                                                 ref personKeyList, ref spsRequirements, requiredResourcesCopy);
+                            // Fresh copy for the next modality and study, because the pruning at
+                            // this modality must not carry over to them.
+                            requiredResourcesCopy = CopyResourceRequirement(requiredResources);
                         }
-                        // Fresh copy for the next study, because the previous study's pruning must
-                        // not carry over to it.
-                        requiredResourcesCopy = CopyResourceRequirement(requiredResources);
                     }
                 }
             }
@@ -1201,8 +1206,12 @@ namespace Scheduling.DataModel.SearchDM
                     currentSearchResult = new ScheduleAptItem(resultList.Last().EndTime, resultList.Last().EndTime, "", 0, 0, 0);
                 }
                 ScheduleAptItem currentStudyResult = null;
+                // Each retry after an overlap must start from the preparation state before this
+                // study, not the state left by the failed attempt.
+                int preparationTimeoutBeforeCurrentSearch = preparationTimeout;
                 //search while there are conflicts
                 while ( currentSearchResult != null ) {
+                    preparationTimeout = preparationTimeoutBeforeCurrentSearch;
                     DateTime currentStudySearchStart = currentSearchResult.EndTime;
                     DateTime currentStudySearchEnd = SearchEndDate;
                     decimal[] modalitiesCopy = modalities;
@@ -1374,9 +1383,11 @@ namespace Scheduling.DataModel.SearchDM
         {
             ScheduleAptItem tmpRes = null;
             //iterate over all the appropriate modalities
-            int preparationTimeout = prevPreparationTime;
+            int preparationTimeBeforeSearch = prevPreparationTime;
             foreach (decimal CurrModality in modalities)
             {
+                // Each modality starts from the caller's state; the chosen one's state is handed back.
+                int preparationTimeout = preparationTimeBeforeSearch;
                 // call old function for each case, return the minimum time that was found
                 ScheduleAptItem potentialResult = GetEarliestValidTime(AllowedIndicators, SearchStartDate, SearchEndDate, spsIdentifier, Schema, SchedulingGroupKey, 
                                                                        AllowedOverbookings, dataSets, studySeriesRows, scheduledAppointments,
@@ -1401,7 +1412,6 @@ namespace Scheduling.DataModel.SearchDM
                 }
             }
 
-            prevPreparationTime = preparationTimeout; 
             // if a very low result was found in the loop, we would have found it and returned it, so not the result is the earliest possible
             return tmpRes;
         }
@@ -1588,8 +1598,9 @@ namespace Scheduling.DataModel.SearchDM
 
             decimal modalityResLocation = getModalityResourceLocation(CurrModality, dataSets.ModalitySet);
 
-            //build the cache key
-            KeyValuePair<decimal, decimal> cacheKey = new KeyValuePair<decimal,decimal>(modalityResLocation, spsIdentifier.SPS_CODE_KEY);
+            // Keyed by the study, as the requirements are, so two studies of one code keep their
+            // own person lists.
+            KeyValuePair<decimal, decimal> cacheKey = new KeyValuePair<decimal,decimal>(modalityResLocation, spsIdentifier.SPS_ID);
 
             //if the cache is filled already, update the needed parameters from cache
             if ( (cacheHelper.PersonKeys.ContainsKey(cacheKey)) && (cacheHelper.ResourceRequirements.ContainsKey(spsIdentifier)) && (cacheHelper.ResourceRequirements[spsIdentifier].ContainsKey(cacheKey)))
@@ -2206,9 +2217,10 @@ namespace Scheduling.DataModel.SearchDM
                         {
                             UpdateModalityDMMap(SchedulingGroupKey, sps_codes[i].SPS_CODE_KEY, currModality, Schema, SearchStartDate, searchEndTime, dataSets);
                             UpdateResourceDMMap(currModality, sps_codes[i], Schema, cacheHelper, SearchStartDate, searchEndTime, dataSets, ref personKeyList, ref filteredRequirements, requiredResourcesCopy);
+                            // Fresh copy for the next modality and study, because the pruning is per
+                            // modality and study.
+                            requiredResourcesCopy = CopyResourceRequirement(requiredResources);
                         }
-                        // Fresh copy for the next study, because the pruning is per study.
-                        requiredResourcesCopy = CopyResourceRequirement(requiredResources);
                     }
                 }
             }
