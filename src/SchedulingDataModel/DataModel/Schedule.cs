@@ -304,8 +304,6 @@ namespace SchedulingDataModel.DataModel
                     break;
                 else
                 {
-                    TimeSpan diff;
-
                     //if the current band is before the search start date, we calcuate based on the search start time
                     if (bandIter.StartTime.CompareTo(StartDate) > 0)
                     {
@@ -319,10 +317,6 @@ namespace SchedulingDataModel.DataModel
                             UpdateDurationAndPreparationTime(ref Duration, ref prevPreparationTime, origDuration, currentPreparationTime, origPreparationTime, minimumStudyDuration, updateDuration);
                             startTime = bandIter.StartTime;
                         }
-                        // Minutes the study, from the run's start, spills past this band's end. 60
-                        // minutes from 09:00 in a band ending 10:00 gives 0 and fits, while 61
-                        // minutes gives 1 and spills over.
-                        diff = new TimeSpan(startTime.AddMinutes(Duration).Ticks - bandIter.EndTime.Ticks);
                     }
                     else
                     {
@@ -334,8 +328,11 @@ namespace SchedulingDataModel.DataModel
                             updateDuration = isSameModality && (StartDate == prevEndTime);
                             UpdateDurationAndPreparationTime(ref Duration, ref prevPreparationTime, origDuration, currentPreparationTime, origPreparationTime, minimumStudyDuration, updateDuration);
                         }
-                        diff = new TimeSpan(startTime.AddMinutes(Duration).Ticks - bandIter.EndTime.Ticks);
                     }
+                    // Minutes the study, from the run's start, spills past this band's end. 60
+                    // minutes from 09:00 in a band ending 10:00 gives 0 and fits, while 61 minutes
+                    // gives 1 and spills over.
+                    TimeSpan diff = new TimeSpan(startTime.AddMinutes(Duration).Ticks - bandIter.EndTime.Ticks);
                     // With FullStudyInValidColor off, only the start has to fall in an allowed
                     // band, and the run's start is returned at once.
                     if (!FullStudyInValidColor)
