@@ -95,6 +95,9 @@ namespace Scheduling.Tests
             Assert.Equal(new[] { At(0, 10), At(0, 10, 30) }, single.Select(a => a.StartTime));
             Assert.Equal(new decimal[] { 3, 3 }, single.Select(a => a.Modality));
             Assert.Equal(new[] { At(0, 9), At(0, 8) }, nonConsecutive.Select(a => a.StartTime));
+            ClinicFullSearch builtForChests = new ClinicFullSearch(mClinic, Clinic.Studies(new[] { Chest, Chest }), false, Settings());
+            Assert.Equal(new decimal[] { 1, 1 }, builtForChests.SearchSingle(AllowedIndicators, At(0, 8), At(0, 18), 0, 0, 1, dataSets, null, new List<ResourceRequirement>(),
+                new List<decimal>(), new List<ScheduleAptItem>(), null, null, new PostFilterCacheHelper()).Select(a => a.Modality));
         }
 
         [Fact]
@@ -141,6 +144,7 @@ namespace Scheduling.Tests
 
             Assert.Single(results);
             Assert.Contains(appender.GetEvents(), e => e.LoggerName == "Scheduling.FullSearch" && e.RenderedMessage.Contains("SearchStartDate = " + At(0, 8, 5)));
+            Assert.EndsWith("SubsetPersonKeys = ", new ResourceRequirement().ToString());
         }
     }
 }

@@ -61,6 +61,8 @@ namespace Scheduling.Tests
             Assert.Equal(501, moved[0].SelectedResourceAllocation[1]);
             Assert.Equal(At(0, 10), other[0].StartTime);
             Assert.Equal(502, other[0].SelectedResourceAllocation[1]);
+            ClinicFullSearch overbooking = new ClinicFullSearch(mClinic, mHead, false, Program.Settings());
+            Assert.Equal(At(0, 11), overbooking.SearchMulti(AllowedIndicators, At(0, 10), At(4, 18), 0, 0, 2, Clinic.DataSets(mHead), null, only501, Patient, false, false)[0][0].StartTime);
         }
 
         [Fact]

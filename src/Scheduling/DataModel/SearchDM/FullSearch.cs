@@ -1312,9 +1312,10 @@ namespace Scheduling.DataModel.SearchDM
 
                 while (tmpAppItem != null)
                 {
+                    // A modality that cannot take the study (null) counts as no slot.
                     tmpResultApp = GetEarliestValidTime(AllowedIndicators, tmpAppItem.EndTime, SearchEndDate, spsIdentinfier, Schema, SchedulingGroupKey,
                                         AllowedOverbookings, dataSets, studySeriesRows, tmpResultList, CurrModality, advancedSettings,
-                                        requiredResources, personKeyList, cacheHelper, ref preparationTimeout);
+                                        requiredResources, personKeyList, cacheHelper, ref preparationTimeout) ?? new ScheduleAptItem(DateTime.MinValue, DateTime.MinValue, "", 0, 0, 0);
                     // An overlap with a booked appointment restarts the search at that
                     // appointment's end.
                     tmpAppItem = findLatestConflictingAppointment(tmpResultApp, conflictingAppointments);

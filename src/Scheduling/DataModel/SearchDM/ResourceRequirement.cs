@@ -36,7 +36,7 @@ namespace Scheduling.DataModel.SearchDM
         {
             // An empty subset renders as an empty string; a null list joins as empty too rather
             // than throwing.
-            string subsetPersonKeys = string.Join(", ", this.SubsetPersonKeys);
+            string subsetPersonKeys = string.Join(", ", this.SubsetPersonKeys ?? new List<decimal>());
             // RequiredPersonKey and SubsetResourcePriorities are left out of this text.
             return string.Format("RequirementKey = {0}, SPSID = {1}, ResourceSelectionType = {2}, ResourceRoleTypeKey = {3}, SPSCodeKey = {4}, SubsetPersonKeys = {5}", this.RequirementKey, this.SPSID, this.ResourceSelectionType, this.ResourceRoleTypeKey, this.SPSCodeKey, subsetPersonKeys);
         }

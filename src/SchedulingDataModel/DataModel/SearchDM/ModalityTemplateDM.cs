@@ -227,10 +227,10 @@ namespace SchedulingDataModel.DataModel.SearchDM
                     //we want to be able to check in the signature even if the resource available time isnt suitable for our needs 
                     //& ignore overbookings 
                     int minutesToAdd = SearchHelper.CheckInSignature(res.Value.Signature, res.Value.StartDate, Sugg,
-                         Duration, AllowedOverbookings, out tmpAmountofBookings);
-                    // Only a resource with no blocked minute in the slot counts as available. Its
-                    // signature is read against its own StartDate with the caller's overbooking
-                    // limit, and its shift is recorded either way.
+                         Duration, 1, out tmpAmountofBookings);
+                    // Only a resource with no booked minute in the slot counts as available. Its
+                    // signature is read against its own StartDate with a limit of 1, since a
+                    // resource is never overbooked, and its shift is recorded either way.
                     if (minutesToAdd == 0)
                     {
                         validResource.Add(res.Key);
