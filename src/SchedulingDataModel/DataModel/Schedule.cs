@@ -400,7 +400,7 @@ namespace SchedulingDataModel.DataModel
                 byte Num = byte.Parse(p.Substring(i * 2, 2));
 
                 if ((i % 2) == 0)
-                    Num = (byte)(((byte)Num) << 4);
+                    Num = (byte)(Num << 4);
                 Sig[i / 2] += Num;
             }
             return Sig;

@@ -1447,7 +1447,7 @@ namespace Scheduling.DataModel.SearchDM
             bool skipWeekend = false;
             List<DayOfWeek> daysToExclude = new List<DayOfWeek>();
 
-            int Duration = getStudyDuration(sps_code_key, null, decimal.MinValue, CurrModality, (decimal)MinimumStudyDuration, StudyDurationPercentModifier,
+            int Duration = getStudyDuration(sps_code_key, null, decimal.MinValue, CurrModality, MinimumStudyDuration, StudyDurationPercentModifier,
                                             dataSets.SPSDetailSet, dataSets.SPSCodesSet, dataSets.ModalityDurationSet);
             
             Dictionary<decimal, ResourceTemplateDM> resourceSearchMap = new Dictionary<decimal, ResourceTemplateDM>();
@@ -2630,7 +2630,7 @@ namespace Scheduling.DataModel.SearchDM
         /// </summary>
         private decimal BestPossibleResourcePriority( List<ResourceRequirement> requiredResources )
         {
-            return (decimal)requiredResources.Count;
+            return requiredResources.Count;
         }
         /// <summary>
         /// True when an equal allocation (see SameCombination) is already listed.
@@ -2857,7 +2857,7 @@ namespace Scheduling.DataModel.SearchDM
                 requirementToResourceMap[r.RequirementKey] = r;
             }
 
-            totalResultPriority = (decimal)bestPriority;
+            totalResultPriority = bestPriority;
 
             if (log4netLogger.IsDebugEnabled) log4netLogger.Debug(String.Format("FullSearch BestResourcesCombination() finished, bestPriority found = {0}", bestPriority));
             return requirementToResourceMap;

@@ -412,12 +412,12 @@ namespace SchedulingDataModel.DataModel.SearchDM
             // Each input byte yields two entries, high nibble first: 0x3A becomes 3 then 10.
             // Per-minute counts therefore range from 0 to 15.
             byte[] retVal = new byte[input.Length * 2];
-            byte msbmask = (byte)0xF0;
-            byte lsbmask = (byte)0x0F;
+            byte msbmask = 0xF0;
+            byte lsbmask = 0x0F;
             int j = 0;
             foreach (byte i in input)
             {
-                byte msbInput = (byte)((i & msbmask) / (byte)0x10);
+                byte msbInput = (byte)((i & msbmask) / 0x10);
                 byte lsbInput = (byte)(i & lsbmask);
                 retVal[j] = msbInput;
                 retVal[j + 1] = lsbInput;

@@ -59,13 +59,13 @@ namespace SchedulingDataModel.DataModel.SearchDM
         private byte[] Convert8BitTo4BitByteArray(byte[] input)
         {
             byte[] retVal = new byte[input.Length * 2];
-            byte msbmask = (byte)0xF0;
-            byte lsbmask = (byte)0x0F;
+            byte msbmask = 0xF0;
+            byte lsbmask = 0x0F;
             int j = 0;
             foreach (byte i in input)
             {
                 // High nibble first: 0x3A gives 3, then 10, so each entry is 0 to 15.
-                byte msbInput = (byte)((i & msbmask) / (byte)0x10);
+                byte msbInput = (byte)((i & msbmask) / 0x10);
                 byte lsbInput = (byte)(i & lsbmask);
                 retVal[j] = msbInput;
                 retVal[j + 1] = lsbInput;
