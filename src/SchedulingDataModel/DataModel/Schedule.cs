@@ -257,11 +257,7 @@ namespace SchedulingDataModel.DataModel
         private static double ConvertTimeTo4BitIndex(DateTime Datetime, DateTime SignatureStartDate)
         {
             // Measured from the date part, so a signature is always laid out from midnight.
-            TimeSpan timespan = Datetime.Subtract(SignatureStartDate.Date);
-            double TimeSlots = 0;
-
-            TimeSlots = timespan.TotalMinutes;
-            return TimeSlots;
+            return Datetime.Subtract(SignatureStartDate.Date).TotalMinutes;
         }
 
         /// <summary>

@@ -457,9 +457,7 @@ namespace Scheduling.DataModel.SearchDM
 
             // The facility groups are probed separately, so results can arrive out of order. This
             // sort puts the earliest proposal first.
-            var temp = listOfResultLists.OrderBy(result => result.Select(appointment => appointment.StartTime).Min());
-            List<List<ScheduleAptItem>> temp2 = temp.ToList();
-            return temp2;
+            return listOfResultLists.OrderBy(result => result.Select(appointment => appointment.StartTime).Min()).ToList();
 
         }
 
@@ -736,8 +734,6 @@ namespace Scheduling.DataModel.SearchDM
             groupToAppointmentsMap = groupToAppointmentsMap.OrderBy(a => a.Item2[0].StartTime).ToList();
             sortedCombinationGroup = groupToAppointmentsMap.Select(item => item.Item1).ToList();
             
-            string strDecimalMap = String.Join(", ", sortedCombinationGroup);
-            
             return sortedCombinationGroup;
         }
 
@@ -873,8 +869,7 @@ namespace Scheduling.DataModel.SearchDM
                     SearchHelper.Shuffle<decimal>(requirement.SubsetPersonKeys);
                 }
             }
-            Dictionary<decimal, decimal> result = AllocateResources(resourcesPool, filteredRequirements, 0, new List<decimal>(), new Dictionary<decimal, decimal>());
-            return result;
+            return AllocateResources(resourcesPool, filteredRequirements, 0, new List<decimal>(), new Dictionary<decimal, decimal>());
         }
 
         //recursive function that tries and allocate resources for the required resources in the list
@@ -1441,7 +1436,6 @@ namespace Scheduling.DataModel.SearchDM
                 personKeyList = getPersonKeysFromResources(filteredRequirements);
             }
             
-            ScheduleAptItem searchResult;
             decimal sequence_key = -1;
             decimal series_sequence_number = spsIdentifier.SPS_SERIES_SEQUENCE_ID;
             bool skipWeekend = false;
@@ -1571,9 +1565,8 @@ namespace Scheduling.DataModel.SearchDM
                 throw new NegativeDurationException(message, Duration);
             }
 
-            searchResult = new ScheduleAptItem( result.SuggestionTime, Duration, String.Empty, sps_code_key, CurrModality, maxResources, sequence_key,
+            return new ScheduleAptItem( result.SuggestionTime, Duration, String.Empty, sps_code_key, CurrModality, maxResources, sequence_key,
                 series_sequence_number, spsIdentifier.SPS_ID, result.ValidResources);
-            return searchResult;
         }
 
 
@@ -1624,9 +1617,7 @@ namespace Scheduling.DataModel.SearchDM
                     }
                 }
 
-                List<decimal> personKeysToDelete = new List<decimal>();
-                
-                personKeysToDelete = getPersonKeysToDelete(modalityResLocation, sps_code_key, personKeyList, dataSets.ResourceScheduleSet, dataSets.ResourceLocation,
+                List<decimal> personKeysToDelete = getPersonKeysToDelete(modalityResLocation, sps_code_key, personKeyList, dataSets.ResourceScheduleSet, dataSets.ResourceLocation,
                                                             dataSets.ResourceScheduleForResourcesToDelete);
 
                 foreach (decimal keyToDelete in personKeysToDelete)

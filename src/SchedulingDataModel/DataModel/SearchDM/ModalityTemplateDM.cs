@@ -123,7 +123,6 @@ namespace SchedulingDataModel.DataModel.SearchDM
             DateTime Sugg = SearchHelper.SearchInIndicators(AvailibilityList, AllowedIndicators, StartDate, EndDate, ref Duration,
                 mConf.FullStudyinValidColor,
                 isSameModality, prevEndTime, currentPreparationTime, minStudyDuration, ref prevPreparationTime);
-            List<decimal> mValidResources = new List<decimal>();
             if (Sugg.CompareTo(DateTime.MinValue) > 0)
             {
                 // A non-zero result is how far the start must move past a fully booked run.
@@ -148,7 +147,6 @@ namespace SchedulingDataModel.DataModel.SearchDM
                 while ((minutesToAdd > 0 && Sugg.CompareTo(DateTime.MinValue) != 0) || !isValidResources)
                 {
                     StartDate = Sugg.AddMinutes(minutesToAdd);
-                    int orgPrepTime = origPreparationTime;
 
                     // Outside a series, the search stops once the start passes EndDate. In a
                     // series it goes on, and the final EndDate check decides.
@@ -161,7 +159,7 @@ namespace SchedulingDataModel.DataModel.SearchDM
                     {
                         // Restores the caller's preparation time so the next search recomputes
                         // duration from the same input, not from this attempt's result.
-                        prevPreparationTime = orgPrepTime;
+                        prevPreparationTime = origPreparationTime;
 
                         Sugg = SearchHelper.SearchInIndicators(AvailibilityList, AllowedIndicators, StartDate, EndDate, ref Duration,
                              mConf.FullStudyinValidColor,
@@ -206,7 +204,6 @@ namespace SchedulingDataModel.DataModel.SearchDM
         private List<decimal> VerifyResources(DateTime Sugg, int Duration, DateTime EndDate, List<int> AllowedIndicators, int AllowedOverbookings,
             Dictionary<decimal, ResourceTemplateDM> resourceDMs, List<Scheduling.DataModel.SearchDM.ResourceRequirement> requiredResources, out int minutesToAddRet)
         {
-            int amountOfMinutes = 0;
             minutesToAddRet = 0;
             List<decimal> validResource = new List<decimal>();
             Dictionary<decimal, int> minutesAdditionForResources = new Dictionary<decimal, int>();
@@ -216,8 +213,7 @@ namespace SchedulingDataModel.DataModel.SearchDM
             foreach (KeyValuePair<decimal, ResourceTemplateDM> res in resourceDMs)
             {
                 int tmpAmountofBookings = 0; //we don't use this vars cause it's a resource signature dm.
-                TimeSpan possibleTimeSpan;
-                int tempPreparationTime = new int();
+                int tempPreparationTime = 0;
                 // Resource bands must hold the whole study, and no same-modality shortening
                 // applies.
                 DateTime suggForRes = SearchHelper.SearchInIndicators(res.Value.AvailabilityList, AllowedIndicators, Sugg, EndDate, ref Duration,
@@ -348,10 +344,7 @@ namespace SchedulingDataModel.DataModel.SearchDM
 
         public int CheckInSignature(DateTime SearchStateDate, int Duration, int AllowedOverbookings, out int NumOfBookings)
         {
-            int tmpNumOfBookings;
-            int m = SearchHelper.CheckInSignature(this.Signature, this.StartDate, SearchStateDate, Duration, AllowedOverbookings, out tmpNumOfBookings);
-            NumOfBookings = tmpNumOfBookings;
-            return m;
+            return SearchHelper.CheckInSignature(this.Signature, this.StartDate, SearchStateDate, Duration, AllowedOverbookings, out NumOfBookings);
         }
 
         /// <summary>
@@ -395,12 +388,7 @@ namespace SchedulingDataModel.DataModel.SearchDM
         /// <returns></returns>
         private DateTime Convert4BitIndexToTime(int TimeSlot, DateTime Day)
         {
-            Day = Day.Date;
-            int minute = TimeSlot;
-            //cast it to int and store in a variable
-            //because bigger numbers might keep data and processing
-            //in a container which is has aporopriate precision to prevent rouning up the data.
-            return Day.AddMinutes(minute);
+            return Day.Date.AddMinutes(TimeSlot);
         }
         /// <summary>
         /// Converts a 8 bit byte array in to 4 bit byte array.
