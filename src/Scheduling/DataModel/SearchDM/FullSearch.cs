@@ -234,10 +234,10 @@ namespace Scheduling.DataModel.SearchDM
                     if ((advancedSettings != null) && (advancedSettings.Count > 0))
                     {
                         log4netLogger.Debug("FullSearch SearchMulti advancedSettings:");
-                        foreach ( KeyValuePair< DayOfWeek, DateTime[] > out_dateTimePair in advancedSettings  )
+                        foreach ( KeyValuePair< DayOfWeek, DateTime[] > dateTimePair in advancedSettings  )
                         {
-                            string dateTimesStr = String.Join(", ", out_dateTimePair.Value.Select< DateTime, DateTime >( dt => dt ) );
-                            log4netLogger.Debug( String.Format("FullSearch SearchMulti Day of week = {0}, DataTime[] = {1}", out_dateTimePair.Key, dateTimesStr ) );
+                            string dateTimesStr = String.Join(", ", dateTimePair.Value);
+                            log4netLogger.Debug( String.Format("FullSearch SearchMulti Day of week = {0}, DataTime[] = {1}", dateTimePair.Key, dateTimesStr ) );
                         }
                     }
                     log4netLogger.Debug(String.Format("FullSearch SearchMulti patientKey = {0}, searchConsecutive = {1}, sameFacilityFlag = {2}, keepOriginalStartTime = {3}",
@@ -555,9 +555,9 @@ namespace Scheduling.DataModel.SearchDM
 
             foreach (Tuple< DateTime, DateTime > timeInterval in searchIntervals)
             {
-                foreach (List<decimal[]> combinationListMap in combinationGroups)
+                foreach (List<decimal[]> combinationGroup in combinationGroups)
                 {
-                    List<decimal[]> combinationList = combinationListMap;
+                    List<decimal[]> combinationList = combinationGroup;
                     DateTime searchStart = timeInterval.Item1;
                     DateTime searchEnd = timeInterval.Item2;
 
@@ -1030,7 +1030,7 @@ namespace Scheduling.DataModel.SearchDM
                 if (mConf.KeepSPSOrderInSearch || studySeriesRows != null)
                     maxPermutations = 1;
                 
-                int mPermutationCounter = 0;
+                int permutationCounter = 0;
                 foreach ( IList< SPSIdentifier > permutation in permutations ) {
                     SPSIdentifier[] p_sps_codes;
                     if (mConf.KeepSPSOrderInSearch || studySeriesRows != null)
@@ -1090,11 +1090,11 @@ namespace Scheduling.DataModel.SearchDM
                         break;
                     }
 
-                    if (mPermutationCounter > maxPermutations)
+                    if (permutationCounter > maxPermutations)
                     {
                         break;
                     }
-                    mPermutationCounter++;
+                    permutationCounter++;
                 }
 
                 if (finalResultList.Count > 0)
@@ -1761,9 +1761,9 @@ namespace Scheduling.DataModel.SearchDM
         // if there is 2 templates, they will be taken in both directions in different iterations....
         private bool IsMultiTemplate(decimal SchedulingGroupKey, decimal CurrModality, DataSet modalityScheduleGroupSet)
         {
-            decimal[] mods = ModalityStudyMap[CurrModality].ToArray();
+            decimal[] studyCodes = ModalityStudyMap[CurrModality].ToArray();
             StringBuilder listOfIds = new StringBuilder("(");
-            foreach (decimal item in mods)
+            foreach (decimal item in studyCodes)
             {
                 listOfIds.Append(item.ToString() + ", ");
             }
@@ -2191,10 +2191,10 @@ namespace Scheduling.DataModel.SearchDM
             #region build maps on URIDM and MoalityDM for all studies before iteration ofver time range
             // Prefetch every modality and resource search object over the widest window, for the
             // same reason as in SearchByModalityPriority.
-            foreach (List<decimal[]> combinationListMap in combinationGroups)
+            foreach (List<decimal[]> combinationGroup in combinationGroups)
             {
                 if (log4netLogger.IsDebugEnabled) log4netLogger.Debug("FullSearch SearchByModalityAndResourcePriority - Update the ModalityDMMap and the ResourceDMMap for all time range. ");
-                foreach (decimal[] combination in combinationListMap)
+                foreach (decimal[] combination in combinationGroup)
                 {
                     for (int i = 0; i < sps_codes.Length; i++)
                     {
@@ -2226,10 +2226,10 @@ namespace Scheduling.DataModel.SearchDM
 
                 
                 // loop over combinations
-                foreach (List<decimal[]> combinationListMap in combinationGroups)
+                foreach (List<decimal[]> combinationGroup in combinationGroups)
                 {
                     if (log4netLogger.IsDebugEnabled) log4netLogger.Debug("FullSearch SearchByModalityAndResourcePriority searching new priority group of modalities");
-                    List<decimal[]> combinationList = combinationListMap;
+                    List<decimal[]> combinationList = combinationGroup;
                     DateTime searchStart = timeInterval.Item1;
                     DateTime searchEnd = timeInterval.Item2;
 
